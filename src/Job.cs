@@ -607,11 +607,11 @@ namespace PDF2DOCXCSCL
                 try
                 {
                     //delete temporary folder
-                    if(!string.IsNullOrWhiteSpace(TempFile) && File.Exists(TempFile))
+                    if(!string.IsNullOrWhiteSpace(TempFolder) && Directory.Exists(TempFolder))
                     {
                        
-                        // The whole folder containing TempFile is deleted, not just the file.
-                        string tempDir = Path.GetDirectoryName(TempFile);
+                        // The job's own temp folder is deleted with all that it holds.
+                        string tempDir = TempFolder;
                         if (Directory.Exists(tempDir))
                         {
                             Directory.Delete(tempDir, true);
