@@ -607,7 +607,7 @@ namespace PDF2DOCXCSCL
                 try
                 {
                     //delete temporary folder
-                    if(!string.IsNullOrWhiteSpace(TempFolder) && Directory.Exists(TempFolder))
+                    if(!string.IsNullOrWhiteSpace(TempFolder))
                     {
                        
                         // The job's own temp folder is deleted with all that it holds.

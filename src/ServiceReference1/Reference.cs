@@ -55,7 +55,6 @@ namespace PDF2DOCXCSCL.ServiceReference1 {
 }
 
 namespace PDF2DOCXCSCL {
-    using System;
     
     
     [System.Runtime.Serialization.DataContractAttribute(Name="EngineSettings", Namespace="http://tempuri.org/")]
