@@ -575,8 +575,10 @@ namespace PDF2DOCXCSCL
                         //-----конец копирования-------------------------------------
 
                     }
-                    catch
-                    { }
+                    catch (Exception ex)
+                    {
+                        Error = ex.Message;
+                    }
                 }
                 else if (status == 0)
                 {
