@@ -293,11 +293,9 @@ namespace PDF2DOCXCSCL
             try
             {
                 UploadJobData param = data as UploadJobData;
-               
-                string filePath = param.FilePath;
 
                 JobResult jobResult = client.UploadJobEx8(param.Ext.ToUpper(), param.SettingsName, param.GfiName, param.MaxPages,
-                                                      param.AdditionalOutput, param.Outext, param.Label, param.Priority, File.ReadAllBytes(filePath), param.Pages, param.UsePages);
+                                                      param.AdditionalOutput, param.Outext, param.Label, param.Priority, File.ReadAllBytes(param.FilePath), param.Pages, param.UsePages);
 
                 // A GUID is accepted only when the service also reports at least one page.
                 // Otherwise JobGuId keeps its previous value.
@@ -394,11 +392,10 @@ namespace PDF2DOCXCSCL
                             {
                                 try
                                 {
-                                    string inputFilePath = InputFile;
                                     // A value of -1 is passed to the service as the page limit.
                                     int maxPages = -1;
-                                    string label = Path.GetFileName(inputFilePath);
-                                    string inExt = Path.GetExtension(inputFilePath).ToLower().TrimStart(new char[] { '.' });
+                                    string label = Path.GetFileName(InputFile);
+                                    string inExt = Path.GetExtension(InputFile).ToLower().TrimStart(new char[] { '.' });
 
                                     UploadJobData data = new UploadJobData
                                     {
@@ -406,7 +403,7 @@ namespace PDF2DOCXCSCL
                                         SettingsName = Profile,
                                         MaxPages = maxPages,
                                         Label = label,
-                                        FilePath = inputFilePath,
+                                        FilePath = InputFile,
                                         Priority = 5,
                                         GfiName = "",
                                         Pages = Pages,
@@ -514,9 +511,7 @@ namespace PDF2DOCXCSCL
                 {
                     try
                     {
-                        string jobGuid = JobGuId;
-                        bool fromIndexedPages = false;
-                        byte[] result = client.DownloadResult(jobGuid, 0, fromIndexedPages);
+                        byte[] result = client.DownloadResult(JobGuId, 0, false);
                         if (result == null || result.Length == 0)
                         {
                             Error = Resources.DownloadFailed;
@@ -613,11 +608,10 @@ namespace PDF2DOCXCSCL
                     {
                        
                         // The job's own temp folder is deleted with all that it holds.
-                        string tempDir = TempFolder;
-                        if (Directory.Exists(tempDir))
+                        if (Directory.Exists(TempFolder))
                         {
-                            Directory.Delete(tempDir, true);
-                            AddRecordToLog(2, "EVENT",Resources.eventDeleted,InputFile, Profile, "Ok", "", tempDir);
+                            Directory.Delete(TempFolder, true);
+                            AddRecordToLog(2, "EVENT",Resources.eventDeleted,InputFile, Profile, "Ok", "", TempFolder);
                         }
                     }
 
@@ -755,8 +749,7 @@ namespace PDF2DOCXCSCL
         {
             try
             {
-                int status = client.GetStatus(JobGuId);
-                return status;
+                return client.GetStatus(JobGuId);
             }
             catch
             {
