@@ -287,7 +287,7 @@ namespace PDF2DOCXCSCL
         /// Any exception from the upload is swallowed here. Failure shows up only as JobGuId
         /// staying unset, which the caller then detects through GetStatus.
         /// </summary>
-        private void UploadJobAsync(object data)
+        private void UploadJob(object data)
         {
             IncrementUploadCounter();
             try
@@ -410,10 +410,10 @@ namespace PDF2DOCXCSCL
                                         UsePages = UsePages
                                     };
 
-                                    // This call runs synchronously on the current thread despite
-                                    // its name, so JobGuId has already been set or left unchanged
-                                    // when it returns.
-                                    UploadJobAsync(data);
+                                    // This call runs synchronously on the current thread, so
+                                    // JobGuId has already been set or left unchanged when it
+                                    // returns.
+                                    UploadJob(data);
 
                                     // Gives the service a moment to register the job before its
                                     // status is queried.
